@@ -1,0 +1,70 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Peach.Ai.Chat.Sdk.Attributes;
+using Peach.Ai.Chat.Sdk.Tools;
+using Peach.Ai.Chat.Sdk.Tools.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace Peach.Ai.Chat.Sdk
+{
+    [Route("peach/ai")]
+    public class PeachAiPreviewController : ControllerBase
+    {
+        [Route("available")]
+        [HttpGet]
+        public ActionResult Available()
+        {
+            var assembly = Assembly.GetCallingAssembly();
+            var types = assembly.GetTypes();
+            var loaded = AppDomain.CurrentDomain.GetAssemblies();
+            var classeType = new List<Type>();
+
+            foreach (var assemble in loaded)
+            {
+                try
+                {
+                    var types2 = assemble.GetTypes()
+                                            .Where(type => typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(type) && !type.IsAbstract)
+                                            .Where(x => x.GetCustomAttribute(typeof(PeachAiAttribute)) is not null);
+
+                    classeType.AddRange(types2);
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            var listToSend = new List<object>();
+            foreach (var cType in classeType)
+            {
+                if (cType.GetCustomAttribute<RouteAttribute>() is null)
+                {
+                    var defaultTemplate = "/" + cType.Name.Replace("Controller", "");
+                    listToSend.Add(new
+                    {
+                        Name    = cType.Name.Replace("Controller", ""),
+                        Api     = defaultTemplate + "/tools",
+                        Mcp     = defaultTemplate,
+                    });
+                }
+                else
+                {
+                    RouteAttribute rout = cType.GetCustomAttribute<RouteAttribute>();
+                    var template = ("/" + rout.Template.Replace("[controller]", cType.Name.Replace("Controller", ""))).Replace("/[action]", "");
+                    listToSend.Add(new
+                    {
+                        Name    = cType.Name.Replace("Controller", ""),
+                        Api     = template + "/tools",
+                        Mcp     = template,
+                    });
+                }
+            }
+
+            return Ok(listToSend);
+        }
+    }
+}
