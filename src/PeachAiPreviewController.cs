@@ -48,7 +48,7 @@ namespace Peach.Ai.Chat.Sdk
                     {
                         Name    = cType.Name.Replace("Controller", ""),
                         Api     = defaultTemplate + "/tools",
-                        Mcp     = defaultTemplate,
+                        Mcp     = defaultTemplate + "/mcp",
                     });
                 }
                 else
@@ -59,7 +59,7 @@ namespace Peach.Ai.Chat.Sdk
                     {
                         Name    = cType.Name.Replace("Controller", ""),
                         Api     = template + "/tools",
-                        Mcp     = template,
+                        Mcp     = template + "/mcp",
                     });
                 }
             }

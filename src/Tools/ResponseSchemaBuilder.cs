@@ -20,7 +20,7 @@ namespace Peach.Ai.Chat.Sdk.Tools
             return BuildForType(typeof(T));
         }
 
-        private static ParameterCollection BuildForType(Type type)
+        internal static ParameterCollection BuildForType(Type type)
         {
             var properties = type.GetProperties().Where(x => x.GetCustomAttribute<PropertyAttribute>() != null).ToArray();
             if (properties.Length == 0)
