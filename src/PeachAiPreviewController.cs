@@ -18,20 +18,18 @@ namespace Peach.Ai.Chat.Sdk
         [HttpGet]
         public ActionResult Available()
         {
-            var assembly = Assembly.GetCallingAssembly();
-            var types = assembly.GetTypes();
             var loaded = AppDomain.CurrentDomain.GetAssemblies();
-            var classeType = new List<Type>();
+            var controllerTypes = new List<Type>();
 
-            foreach (var assemble in loaded)
+            foreach (var loadedAssembly in loaded)
             {
                 try
                 {
-                    var types2 = assemble.GetTypes()
-                                            .Where(type => typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(type) && !type.IsAbstract)
+                    var peachAiControllers = loadedAssembly.GetTypes()
+                                            .Where(type => typeof(ControllerBase).IsAssignableFrom(type) && !type.IsAbstract)
                                             .Where(x => x.GetCustomAttribute(typeof(PeachAiAttribute)) is not null);
 
-                    classeType.AddRange(types2);
+                    controllerTypes.AddRange(peachAiControllers);
                 }
                 catch (Exception)
                 {
@@ -39,7 +37,7 @@ namespace Peach.Ai.Chat.Sdk
             }
 
             var listToSend = new List<object>();
-            foreach (var cType in classeType)
+            foreach (var cType in controllerTypes)
             {
                 if (cType.GetCustomAttribute<RouteAttribute>() is null)
                 {
@@ -53,8 +51,8 @@ namespace Peach.Ai.Chat.Sdk
                 }
                 else
                 {
-                    RouteAttribute rout = cType.GetCustomAttribute<RouteAttribute>();
-                    var template = ("/" + rout.Template.Replace("[controller]", cType.Name.Replace("Controller", ""))).Replace("/[action]", "");
+                    RouteAttribute route = cType.GetCustomAttribute<RouteAttribute>();
+                    var template = ("/" + route.Template.Replace("[controller]", cType.Name.Replace("Controller", ""))).Replace("/[action]", "");
                     listToSend.Add(new
                     {
                         Name    = cType.Name.Replace("Controller", ""),
