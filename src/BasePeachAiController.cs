@@ -1,7 +1,11 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
@@ -86,8 +90,7 @@ namespace Peach.Ai.Chat.Sdk
                 return true;
             }
 
-            var configuration = HttpContext?.RequestServices?.GetService(typeof(Microsoft.Extensions.Configuration.IConfiguration))
-                as Microsoft.Extensions.Configuration.IConfiguration;
+            var configuration = HttpContext?.RequestServices?.GetService(typeof(IConfiguration)) as IConfiguration;
             var expected = configuration?[McpApiKeySetting];
             if (string.IsNullOrEmpty(expected))
             {
@@ -95,8 +98,8 @@ namespace Peach.Ai.Chat.Sdk
             }
 
             return CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.UTF8.GetBytes(token),
-                System.Text.Encoding.UTF8.GetBytes(expected));
+                Encoding.UTF8.GetBytes(token),
+                Encoding.UTF8.GetBytes(expected));
         }
 
         private string GetBearerToken()
@@ -144,12 +147,12 @@ namespace Peach.Ai.Chat.Sdk
             var builder = CreateToolBuilder();
             builder.Build();
 
-            System.Reflection.MethodInfo method;
+            MethodInfo method;
             try
             {
                 method = builder.GetMethod(name);
             }
-            catch (System.Collections.Generic.KeyNotFoundException)
+            catch (KeyNotFoundException)
             {
                 return ToolError(request.Id, "Unknown tool: " + name);
             }
@@ -189,7 +192,7 @@ namespace Peach.Ai.Chat.Sdk
             {
                 // Dispatch errors travel as a successful JSON-RPC response carrying isError:true
                 // (the MCP convention).
-                var message = ex is System.Reflection.TargetInvocationException && ex.InnerException != null
+                var message = ex is TargetInvocationException && ex.InnerException != null
                     ? ex.InnerException.Message
                     : ex.Message;
                 return ToolError(request.Id, message);
@@ -200,7 +203,7 @@ namespace Peach.Ai.Chat.Sdk
         /// A failed tool call: a successful JSON-RPC envelope with <c>isError:true</c>,
         /// per the MCP convention.
         /// </summary>
-        private static JsonRpcResponse ToolError(System.Nullable<JsonElement> id, string message)
+        private static JsonRpcResponse ToolError(JsonElement? id, string message)
         {
             return JsonRpcResponse.Success(id, new
             {
