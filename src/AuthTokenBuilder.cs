@@ -55,7 +55,7 @@ namespace Peach.Ai.Chat.Sdk
             var jwt     = new JwtSecurityToken(
                 claims:             claims,
                 expires:            DateTime.UtcNow.AddMinutes(5),
-                signingCredentials: new SigningCredentials(rsaKey, "RS256"));
+                signingCredentials: new SigningCredentials(rsaKey, SecurityAlgorithms.RsaSha256));
             return new JwtSecurityTokenHandler().WriteToken(jwt);
         }
 
