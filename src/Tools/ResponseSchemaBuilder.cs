@@ -64,30 +64,30 @@ namespace Peach.Ai.Chat.Sdk.Tools
                 }
             }
 
-            Type currentMethodType = propertyInfo.PropertyType;
+            Type currentPropertyType = propertyInfo.PropertyType;
             if (propertyInfo.PropertyType.IsArray && propertyInfo.PropertyType != typeof(string))
             {
-                currentMethodType = propertyInfo.PropertyType.GetElementType();
+                currentPropertyType = propertyInfo.PropertyType.GetElementType();
             }
 
-            if (currentMethodType != null)
+            if (currentPropertyType != null)
             {
                 if (inputProperty["type"].ToString() == "array")
                 {
-                    string eleType = GetTypeName(currentMethodType);
+                    string eleType = GetTypeName(currentPropertyType);
                     var items = new ParameterCollection { ["type"] = eleType };
                     if (eleType == "object")
                     {
-                        items["properties"] = BuildNestedProperties(currentMethodType);
+                        items["properties"] = BuildNestedProperties(currentPropertyType);
                     }
                     inputProperty["items"] = items;
                 }
                 else
                 {
-                    string propTypeName = GetTypeName(currentMethodType);
-                    if (propTypeName == "object" && currentMethodType != propertyInfo.DeclaringType)
+                    string propTypeName = GetTypeName(currentPropertyType);
+                    if (propTypeName == "object" && currentPropertyType != propertyInfo.DeclaringType)
                     {
-                        inputProperty["properties"] = BuildNestedProperties(currentMethodType);
+                        inputProperty["properties"] = BuildNestedProperties(currentPropertyType);
                     }
                 }
             }
