@@ -7,7 +7,7 @@ namespace Peach.Ai.Chat.Sdk
         // Sent in C# client calls
         public Guid   SessionID { get; set; }
 
-        // Sent in C# Tool outboud calls
+        // Sent in C# Tool outbound calls
         public string ToolID    { get; set; }
     }
 }
