@@ -1,5 +1,6 @@
 using Peach.Ai.Chat.Sdk.Attributes;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -65,9 +66,9 @@ namespace Peach.Ai.Chat.Sdk.Tools
             }
 
             Type currentPropertyType = propertyInfo.PropertyType;
-            if (propertyInfo.PropertyType.IsArray && propertyInfo.PropertyType != typeof(string))
+            if (GetTypeName(propertyInfo.PropertyType) == "array")
             {
-                currentPropertyType = propertyInfo.PropertyType.GetElementType();
+                currentPropertyType = propertyInfo.PropertyType.GetElementType() ?? propertyInfo.PropertyType.GetGenericArguments()[0];
             }
 
             if (currentPropertyType != null)
@@ -76,9 +77,11 @@ namespace Peach.Ai.Chat.Sdk.Tools
                 {
                     string eleType = GetTypeName(currentPropertyType);
                     var items = new ParameterCollection { ["type"] = eleType };
-                    if (eleType == "object")
+                    if (eleType == "object" && currentPropertyType != propertyInfo.DeclaringType)
                     {
                         items["properties"] = BuildNestedProperties(currentPropertyType);
+                        items["required"] = ((ParameterCollection)items["properties"]).Keys.ToList();
+                        items["additionalProperties"] = false;
                     }
                     inputProperty["items"] = items;
                 }
@@ -88,6 +91,8 @@ namespace Peach.Ai.Chat.Sdk.Tools
                     if (propTypeName == "object" && currentPropertyType != propertyInfo.DeclaringType)
                     {
                         inputProperty["properties"] = BuildNestedProperties(currentPropertyType);
+                        inputProperty["required"] = ((ParameterCollection)inputProperty["properties"]).Keys.ToList();
+                        inputProperty["additionalProperties"] = false;
                     }
                 }
             }
@@ -109,9 +114,11 @@ namespace Peach.Ai.Chat.Sdk.Tools
 
         private static string GetTypeName(Type type)
         {
-            if (type == typeof(string)) return "string";
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type == typeof(string) || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(Guid)) return "string";
             if (type == typeof(bool)) return "boolean";
-            if (type.IsArray) return "array";
+            if (type.IsArray || (type.IsGenericType && type.GetGenericArguments().Length == 1 && typeof(IEnumerable).IsAssignableFrom(type))) return "array";
+            if (type.IsEnum) return "number";
             if (type == typeof(int) || type == typeof(double) || type == typeof(float) ||
                 type == typeof(decimal) || type == typeof(long) || type == typeof(short) ||
                 type == typeof(byte) || type == typeof(uint) || type == typeof(ulong) ||
