@@ -167,7 +167,14 @@ namespace Peach.Ai.Chat.Sdk
                         ? argsProp.GetRawText()
                         : "{}";
 
-                args = new[] { JsonSerializer.Deserialize(argsJson, parameters[0].ParameterType) };
+                try
+                {
+                    args = new[] { JsonSerializer.Deserialize(argsJson, parameters[0].ParameterType) };
+                }
+                catch (JsonException ex)
+                {
+                    return ToolError(request.Id, ex.Message);
+                }
             }
 
             try
@@ -177,7 +184,7 @@ namespace Peach.Ai.Chat.Sdk
                 if (invokeResult is Task task)
                 {
                     await task;
-                    var resultProp = task.GetType().GetProperty("Result");
+                    var resultProp = method.ReturnType.GetProperty("Result");
                     invokeResult = resultProp?.GetValue(task);
                 }
 
