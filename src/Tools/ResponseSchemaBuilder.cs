@@ -66,7 +66,7 @@ namespace Peach.Ai.Chat.Sdk.Tools
             }
 
             Type currentPropertyType = propertyInfo.PropertyType;
-            if (GetTypeName(propertyInfo.PropertyType) == "array")
+            if (inputProperty["type"].ToString() == "array")
             {
                 currentPropertyType = propertyInfo.PropertyType.GetElementType() ?? propertyInfo.PropertyType.GetGenericArguments()[0];
             }
@@ -79,9 +79,7 @@ namespace Peach.Ai.Chat.Sdk.Tools
                     var items = new ParameterCollection { ["type"] = eleType };
                     if (eleType == "object" && currentPropertyType != propertyInfo.DeclaringType)
                     {
-                        items["properties"] = BuildNestedProperties(currentPropertyType);
-                        items["required"] = ((ParameterCollection)items["properties"]).Keys.ToList();
-                        items["additionalProperties"] = false;
+                        AddNestedSchema(items, currentPropertyType);
                     }
                     inputProperty["items"] = items;
                 }
@@ -90,14 +88,21 @@ namespace Peach.Ai.Chat.Sdk.Tools
                     string propTypeName = GetTypeName(currentPropertyType);
                     if (propTypeName == "object" && currentPropertyType != propertyInfo.DeclaringType)
                     {
-                        inputProperty["properties"] = BuildNestedProperties(currentPropertyType);
-                        inputProperty["required"] = ((ParameterCollection)inputProperty["properties"]).Keys.ToList();
-                        inputProperty["additionalProperties"] = false;
+                        AddNestedSchema(inputProperty, currentPropertyType);
                     }
                 }
             }
 
             return inputProperty;
+        }
+
+        // Nested objects are pinned shut like the top level, for the same strict providers.
+        private static void AddNestedSchema(ParameterCollection schema, Type elementType)
+        {
+            var props = BuildNestedProperties(elementType);
+            schema["properties"] = props;
+            schema["required"] = props.Keys.ToList();
+            schema["additionalProperties"] = false;
         }
 
         private static ParameterCollection BuildNestedProperties(Type elementType)
